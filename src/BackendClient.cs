@@ -20,6 +20,21 @@ namespace IxnoVia
         internal const string ClientVersion = "1.4.1";
 
         /// <summary>
+        /// The service's address: https://addin.service.example/api unless the environment
+        /// variable ZENNEVEL_API_BASE_URL names another.
+        /// </summary>
+        internal static string ApiBaseUrl
+        {
+            get
+            {
+                string configured = Environment.GetEnvironmentVariable("ZENNEVEL_API_BASE_URL");
+                return string.IsNullOrWhiteSpace(configured)
+                    ? "https://addin.service.example/api"
+                    : configured.Trim();
+            }
+        }
+
+        /// <summary>
         /// Runs before any member is used, so TLS settings are applied ahead of the first request.
         /// </summary>
         static BackendClient()
@@ -87,13 +102,13 @@ namespace IxnoVia
 
         internal static string ResolveConvertUrl(string baseUrl = null)
         {
-            string baseUrlValue = (baseUrl ?? "https://addin.service.example/api").TrimEnd('/');
+            string baseUrlValue = (baseUrl ?? ApiBaseUrl).TrimEnd('/');
             return baseUrlValue + "/convert";
         }
 
         internal static string ResolveTokenUrl(string baseUrl = null)
         {
-            string baseUrlValue = (baseUrl ?? "https://addin.service.example/api").TrimEnd('/');
+            string baseUrlValue = (baseUrl ?? ApiBaseUrl).TrimEnd('/');
             if (baseUrlValue.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
             {
                 return baseUrlValue + "/anon/token";
@@ -103,7 +118,7 @@ namespace IxnoVia
 
         internal static string ResolveHealthUrl(string baseUrl = null)
         {
-            string baseUrlValue = (baseUrl ?? "https://addin.service.example/api").TrimEnd('/');
+            string baseUrlValue = (baseUrl ?? ApiBaseUrl).TrimEnd('/');
             if (baseUrlValue.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
             {
                 baseUrlValue = baseUrlValue.Substring(0, baseUrlValue.Length - 4).TrimEnd('/');

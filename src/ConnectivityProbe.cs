@@ -57,7 +57,7 @@ namespace IxnoVia
             }
 
             sb.AppendLine("--- URLs ---");
-            sb.AppendLine("ApiBaseUrl=https://addin.service.example/api");
+            sb.AppendLine("ApiBaseUrl=" + BackendClient.ApiBaseUrl);
             sb.AppendLine("tokenUrl=" + tokenUrl);
             sb.AppendLine("healthUrl=" + healthUrl);
             sb.AppendLine("defaultProxy=" + BackendClient.DescribeProxy(tokenUrl));
