@@ -26,13 +26,14 @@ namespace IxnoVia
             radio.FlatStyle = FlatStyle.Flat;
             radio.TextAlign = ContentAlignment.MiddleCenter;
             radio.FlatAppearance.BorderColor = Divider;
-            radio.FlatAppearance.CheckedBackColor = Accent;
-            radio.BackColor = Color.White;
+            ShowSegmentState(radio);
+            radio.CheckedChanged += delegate { ShowSegmentState(radio); };
+        }
+
+        private static void ShowSegmentState(RadioButton radio)
+        {
+            radio.BackColor = radio.Checked ? Accent : Color.White;
             radio.ForeColor = radio.Checked ? Color.White : BodyText;
-            radio.CheckedChanged += delegate
-            {
-                radio.ForeColor = radio.Checked ? Color.White : BodyText;
-            };
         }
 
         public static void StyleAccentButton(Button button)

@@ -17,7 +17,7 @@ namespace IxnoVia.Stubs
     {
         private readonly Connect _addin = new Connect();
         private readonly bool _taskPanes;
-        private readonly RichTextBox _text = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, HideSelection = false };
+        private readonly RichTextBox _text = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, HideSelection = false, BackColor = Color.White };
         private readonly ListBox _commentList = new ListBox { Dock = DockStyle.Fill };
         private readonly TextBox _authorBox = new TextBox { Dock = DockStyle.Top, Text = Environment.UserName };
         private readonly TextBox _commentBox = new TextBox { Dock = DockStyle.Top };
@@ -148,7 +148,9 @@ namespace IxnoVia.Stubs
             foreach (Range range in Word.ActiveDocument.Highlights)
             {
                 _text.Select(range.Start, range.End - range.Start);
-                _text.SelectionBackColor = range.HighlightColorIndex == 7 ? Color.Yellow : Color.LightGray;
+                // Mono's RichTextBox draws no background colour, so the highlight colours the text.
+                _text.SelectionColor = range.HighlightColorIndex == 7 ? Color.DarkGoldenrod : Color.Gray;
+                _text.SelectionFont = new Font(_text.Font, FontStyle.Bold);
             }
             _syncing = false;
             ShowSelection();

@@ -46,11 +46,13 @@ namespace IxnoVia.Tests
                 Ui.Click(host, "CreateButton");
                 CreatePaneControl pane = CreatePaneControl.Current;
                 Assert.True(pane.Visible);
+                // Typing elsewhere before submitting moves the captured selection along.
                 host.Word.Selection.SetRange(0, 0);
+                host.Word.Selection.TypeText("序。\r");
                 Ui.Find<TextBox>(pane).Text = " 写得正式些 ";
                 Ui.Find<Button>(pane, "生成").PerformClick();
                 await Ui.Until(() => host.Word.ActiveDocument.Text.EndsWith("（指令：写得正式些）。"));
-                Assert.Equal(Text.Insert(16, "\n【create·think】原文乙（指令：写得正式些）"), host.Word.ActiveDocument.Text);
+                Assert.Equal("序。\n" + Text.Insert(16, "\n【create·think】原文乙（指令：写得正式些）"), host.Word.ActiveDocument.Text);
             });
         }
 
