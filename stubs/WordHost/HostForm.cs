@@ -2,7 +2,6 @@
 // Word's order, builds the ribbon tab from its customUI XML, docks its task panes and shows the
 // document, its comments and the status bar. Word itself can't be had here.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
