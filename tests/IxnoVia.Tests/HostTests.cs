@@ -153,11 +153,11 @@ namespace IxnoVia.Tests
                 {
                     Service.PointAt(newer.Port);
                     Ui.Click(host, "CheckUpdateButton");
-                    await Ui.Until(() => Ui.Shown.Count == 1);
+                    await Ui.Until(() => Ui.Shown.Count == 1 && false.Equals(host.Word.StatusBar));
                 }
                 Service.Use();
                 Ui.Click(host, "CheckUpdateButton");
-                await Ui.Until(() => Ui.Shown.Count == 2);
+                await Ui.Until(() => Ui.Shown.Count == 2 && false.Equals(host.Word.StatusBar));
                 Service.PointAt(Service.FreePort());
                 Ui.Click(host, "CheckUpdateButton");
                 await Ui.Until(() => Ui.Shown.Count == 3);
