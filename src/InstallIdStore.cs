@@ -17,14 +17,19 @@ namespace IxnoVia
             "install-id.txt");
 
         /// <summary>
-        /// When the file cannot be written, the id made here is kept for the rest of the process.
+        /// Read or made once, then kept for the process, even when the file cannot be written.
         /// </summary>
-        private static string _unsavedId;
+        private static string _id;
 
         public static string GetOrCreate()
         {
             lock (Gate)
             {
+                if (_id != null)
+                {
+                    return _id;
+                }
+
                 try
                 {
                     if (File.Exists(IdPath))
@@ -32,7 +37,8 @@ namespace IxnoVia
                         string stored = File.ReadAllText(IdPath).Trim();
                         if (!string.IsNullOrEmpty(stored))
                         {
-                            return stored;
+                            _id = stored;
+                            return _id;
                         }
                     }
                 }
@@ -41,23 +47,17 @@ namespace IxnoVia
                     AddinLog.Error("InstallIdStore read failed", ex);
                 }
 
-                if (_unsavedId != null)
-                {
-                    return _unsavedId;
-                }
-
-                string id = Guid.NewGuid().ToString("N");
+                _id = Guid.NewGuid().ToString("N");
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(IdPath));
-                    File.WriteAllText(IdPath, id);
+                    File.WriteAllText(IdPath, _id);
                 }
                 catch (Exception ex)
                 {
                     AddinLog.Error("InstallIdStore write failed", ex);
-                    _unsavedId = id;
                 }
-                return id;
+                return _id;
             }
         }
     }
