@@ -50,14 +50,7 @@ namespace IxnoVia
 
         public InstructionPane()
         {
-            Text = "按需创作";
-            FormBorderStyle = FormBorderStyle.FixedToolWindow;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.Manual;
-            Font = SystemFonts.MessageBoxFont;
-            MinimizeBox = false;
-            MaximizeBox = false;
-            BackColor = PaneTheme.Background;
+            PaneTheme.StyleToolWindow(this, "按需创作");
 
             var instructionLabel = new Label
             {

@@ -38,14 +38,7 @@ namespace IxnoVia
 
         public ModePane()
         {
-            Text = "创作模式";
-            FormBorderStyle = FormBorderStyle.FixedToolWindow;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.Manual;
-            Font = SystemFonts.MessageBoxFont;
-            MinimizeBox = false;
-            MaximizeBox = false;
-            BackColor = PaneTheme.Background;
+            PaneTheme.StyleToolWindow(this, "创作模式");
 
             _thinkRadio = new RadioButton { Text = "思考", Checked = true };
             PaneTheme.StyleSegmentRadio(_thinkRadio);

@@ -36,6 +36,22 @@ namespace IxnoVia
             radio.ForeColor = radio.Checked ? Color.White : BodyText;
         }
 
+        /// <summary>
+        /// Makes the form a titled tool window beside Word: fixed border, no taskbar entry, no
+        /// minimize or maximize, placed by its caller.
+        /// </summary>
+        public static void StyleToolWindow(Form form, string title)
+        {
+            form.Text = title;
+            form.FormBorderStyle = FormBorderStyle.FixedToolWindow;
+            form.ShowInTaskbar = false;
+            form.StartPosition = FormStartPosition.Manual;
+            form.Font = SystemFonts.MessageBoxFont;
+            form.MinimizeBox = false;
+            form.MaximizeBox = false;
+            form.BackColor = Background;
+        }
+
         public static void StyleAccentButton(Button button)
         {
             button.FlatStyle = FlatStyle.Flat;
