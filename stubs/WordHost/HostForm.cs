@@ -69,7 +69,8 @@ namespace IxnoVia.Stubs
             {
                 if (!_syncing)
                 {
-                    Word.Selection.SetRange(_text.SelectionStart, _text.SelectionStart + _text.SelectionLength);
+                    // Mono's SelectionLength counts line breaks twice; SelectedText is right.
+                    Word.Selection.SetRange(_text.SelectionStart, _text.SelectionStart + _text.SelectedText.Length);
                 }
             };
             _status.Text = "就绪";
@@ -143,13 +144,21 @@ namespace IxnoVia.Stubs
         private void ShowDocument()
         {
             _syncing = true;
-            _text.Text = Word.ActiveDocument.Text;
+            string text = Word.ActiveDocument.Text;
+            _text.Text = text;
             foreach (Range range in Word.ActiveDocument.Highlights)
             {
-                _text.Select(range.Start, range.End - range.Start);
-                // Mono's RichTextBox draws no background colour, so the highlight colours the text.
-                _text.SelectionColor = range.HighlightColorIndex == 7 ? Color.DarkGoldenrod : Color.Gray;
-                _text.SelectionFont = new Font(_text.Font, FontStyle.Bold);
+                // Mono's RichTextBox draws no background colour, so the highlight colours the text,
+                // one line at a time: a colouring selection across a line break runs past its end.
+                for (int start = range.Start; start < range.End; )
+                {
+                    int lineEnd = text.IndexOf('\n', start, range.End - start);
+                    int end = lineEnd < 0 ? range.End : lineEnd;
+                    _text.Select(start, end - start);
+                    _text.SelectionColor = range.HighlightColorIndex == 7 ? Color.DarkGoldenrod : Color.Gray;
+                    _text.SelectionFont = new Font(_text.Font, FontStyle.Bold);
+                    start = end + 1;
+                }
             }
             _syncing = false;
             ShowSelection();
