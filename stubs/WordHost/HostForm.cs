@@ -146,17 +146,19 @@ namespace IxnoVia.Stubs
             _syncing = true;
             string text = Word.ActiveDocument.Text;
             _text.Text = text;
+            var bold = new Font(_text.Font, FontStyle.Bold);
             foreach (Range range in Word.ActiveDocument.Highlights)
             {
                 // Mono's RichTextBox draws no background colour, so the highlight colours the text,
                 // one line at a time: a colouring selection across a line break runs past its end.
+                Color color = range.HighlightColorIndex == 7 ? Color.DarkGoldenrod : Color.Gray;
                 for (int start = range.Start; start < range.End; )
                 {
                     int lineEnd = text.IndexOf('\n', start, range.End - start);
                     int end = lineEnd < 0 ? range.End : lineEnd;
                     _text.Select(start, end - start);
-                    _text.SelectionColor = range.HighlightColorIndex == 7 ? Color.DarkGoldenrod : Color.Gray;
-                    _text.SelectionFont = new Font(_text.Font, FontStyle.Bold);
+                    _text.SelectionColor = color;
+                    _text.SelectionFont = bold;
                     start = end + 1;
                 }
             }
