@@ -518,6 +518,7 @@ namespace IxnoVia
             }
 
             dynamic selection;
+            dynamic range;
             string original;
 
             try
@@ -527,6 +528,9 @@ namespace IxnoVia
                 // Trailing paragraph marks are removed from the selection text. A selection of
                 // only blank paragraphs then counts as empty.
                 original = original.TrimEnd('\r', '\n');
+                // As in RunCreate, a duplicate range keeps the selection's position while the
+                // request runs, since the user may move the cursor in the meantime.
+                range = selection.Range.Duplicate;
             }
             catch (Exception ex)
             {
@@ -566,7 +570,8 @@ namespace IxnoVia
 
                 try
                 {
-                    InsertFeatureResult(selection, feature.ResultPrefix, resultText);
+                    range.Select();
+                    InsertFeatureResult(_wordApp.Selection, feature.ResultPrefix, resultText);
                     AddinLog.Info(feature.Id + " completed");
                 }
                 catch (Exception ex)

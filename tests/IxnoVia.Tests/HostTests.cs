@@ -25,6 +25,8 @@ namespace IxnoVia.Tests
                 Service.Use();
                 host.Word.Selection.SetRange(4, 7);
                 Ui.Click(host, button);
+                // Moving the cursor while the request runs does not move where the answer goes.
+                host.Word.Selection.SetRange(0, 0);
                 string answer = "\n【" + feature + "·think】原文甲";
                 await Ui.Until(() => host.Word.ActiveDocument.Text.Contains(answer));
                 Assert.Equal(Text.Insert(7, answer), host.Word.ActiveDocument.Text);
