@@ -290,7 +290,7 @@ namespace IxnoVia
         private static void AppendIcpBlockCheck(StringBuilder sb, string host)
         {
             sb.AppendLine("--- ICP filing block check (host=" + host + ") ---");
-            sb.AppendLine("same IP, unrelated SNI: " + ProbeTlsLine("www.microsoft.com", 443, false));
+            sb.AppendLine("same IP, unrelated SNI: " + ProbeTlsLine(host, 443, false, "www.microsoft.com"));
 
             try
             {
@@ -343,9 +343,10 @@ namespace IxnoVia
 
         /// <summary>
         /// Returns a one-line result; with strictCert false any certificate is accepted, so only
-        /// reachability and protocol negotiation are tested.
+        /// reachability and protocol negotiation are tested. serverName, when given, is sent as
+        /// the SNI in place of host.
         /// </summary>
-        private static string ProbeTlsLine(string host, int port, bool strictCert)
+        private static string ProbeTlsLine(string host, int port, bool strictCert, string serverName = null)
         {
             TcpClient client = null;
             try
@@ -372,7 +373,7 @@ namespace IxnoVia
                 {
                     // Certificate revocation is not checked, so a slow or blocked revocation
                     // endpoint cannot cause a failure here.
-                    ssl.AuthenticateAsClient(host, null, SslProtocols.Tls12, false);
+                    ssl.AuthenticateAsClient(serverName ?? host, null, SslProtocols.Tls12, false);
                     return "OK protocol=" + ssl.SslProtocol + " cipher=" + ssl.CipherAlgorithm;
                 }
             }
@@ -513,6 +514,8 @@ namespace IxnoVia
             }
             catch (Exception ex)
             {
+                // A non-success status leaves its response on the exception; it is closed here.
+                (ex as WebException)?.Response?.Dispose();
                 sb.AppendLine("FAIL " + BackendClient.DescribeException(ex));
             }
             sb.AppendLine();
@@ -559,6 +562,8 @@ namespace IxnoVia
             }
             catch (Exception ex)
             {
+                // A non-success status leaves its response on the exception; it is closed here.
+                (ex as WebException)?.Response?.Dispose();
                 sb.AppendLine("FAIL " + BackendClient.DescribeException(ex));
             }
             sb.AppendLine();
