@@ -25,8 +25,8 @@ namespace IxnoVia
         /// </summary>
         internal static readonly string ReportPath = Path.Combine(Path.GetTempPath(), "ZenneVel-connectivity.txt");
 
-        private const string ProbeUserAgent = "BankerMiaobi-WordAddin/1.4.1-probe";
-        private const string ProbeClientVersion = "1.4.1";
+        private const string ProbeUserAgent = "BankerMiaobi-WordAddin/" + BackendClient.ClientVersion + "-probe";
+        private const string ProbeClientVersion = BackendClient.ClientVersion;
 
         public static string Run()
         {
